@@ -90,10 +90,10 @@ internal static class GenesisEnemies
 
     private static void Apply(SelectableLevel level, OutsideEnemyMode mode)
     {
-        // Restore runs even for VanillaOnly, so switching to it brings back the level's own
+        // Restore runs even for Vanilla, so switching to it brings back the level's own
         // rarities.
         Restore();
-        if (mode == OutsideEnemyMode.VanillaOnly) return;
+        if (mode == OutsideEnemyMode.Vanilla) return;
 
         var night = new List<(EnemyType Type, int Weight)>();
         var day = new List<(EnemyType Type, int Weight)>();

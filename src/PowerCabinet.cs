@@ -5,7 +5,6 @@ using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace JPOGGenesis;
 
