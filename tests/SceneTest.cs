@@ -79,14 +79,33 @@ public abstract class SceneTest : IDisposable
         return component;
     }
 
-    protected static PowerGrid Grid(string zone = "Park", string parentZone = "", bool followsParent = false)
+    protected static PowerGrid Grid(string zone = "Park", string parentZone = "", bool followsParent = false, bool wake = true)
     {
         var grid = Build(zone, networked: true).AddComponent<PowerGrid>();
         grid.zone = zone;
         grid.parentZone = parentZone;
         grid.followsParent = followsParent;
-        return Wake(grid);
+        return wake ? Wake(grid) : grid;
     }
+
+    /// <summary>A child object of parent (active, so it wakes with the parent).</summary>
+    protected static T Part<T>(string name, Component parent, Vector3 localPosition = default) where T : Component, new()
+    {
+        var part = new GameObject(name);
+        part.transform.SetParent(parent.transform, false);
+        part.transform.localPosition = localPosition;
+        return part.AddComponent<T>();
+    }
+
+    protected static MeshRenderer Renderer(string name, Component parent, params Material[] materials)
+    {
+        var renderer = Part<MeshRenderer>(name, parent);
+        renderer.sharedMaterials = materials;
+        return renderer;
+    }
+
+    /// <summary>A player's use of the trigger: the game calls Interact with the player's transform.</summary>
+    protected void Use(InteractTrigger trigger) => trigger.Interact(Player.transform);
 
     protected static AudioClip Clip(string name, float seconds = 1f) =>
         AudioClip.Create(name, (int)(seconds * 1000), 1, 1000, false);
