@@ -94,7 +94,7 @@ public abstract class SceneTest : IDisposable
         var part = new GameObject(name);
         part.transform.SetParent(parent.transform, false);
         part.transform.localPosition = localPosition;
-        return part.AddComponent<T>();
+        return part.transform as T ?? part.AddComponent<T>();
     }
 
     protected static MeshRenderer Renderer(string name, Component parent, params Material[] materials)
@@ -107,10 +107,35 @@ public abstract class SceneTest : IDisposable
     /// <summary>A player's use of the trigger: the game calls Interact with the player's transform.</summary>
     protected void Use(InteractTrigger trigger) => trigger.Interact(Player.transform);
 
+    protected static T Enemy<T>(string name, Vector3 position, bool canBeStunned = true, bool canDie = true) where T : EnemyAI, new()
+    {
+        var enemy = Build(name, networked: true).AddComponent<T>();
+        enemy.transform.position = position;
+        enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+        enemy.enemyType.enemyName = name;
+        enemy.enemyType.canBeStunned = canBeStunned;
+        enemy.enemyType.canDie = canDie;
+        return enemy;
+    }
+
     protected static AudioClip Clip(string name, float seconds = 1f) =>
         AudioClip.Create(name, (int)(seconds * 1000), 1, 1000, false);
 
     protected static Material Material(string name) => new(Shader.Find(name)) { name = name };
 
     protected static void Run(float seconds) => Frame.Run(seconds);
+
+    protected static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f) =>
+        Assert.True((expected - actual).magnitude < tolerance, $"Expected {expected}, got {actual}");
+}
+
+/// <summary>An enemy that counts what the game's EnemyAI leaves to each enemy: the hits it takes and the noises it hears.</summary>
+public class TestEnemy : EnemyAI
+{
+    public int hits;
+    public int noises;
+
+    public override void HitEnemy(int force = 1, GameNetcodeStuff.PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) => hits += force;
+
+    public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) => noises++;
 }

@@ -2,8 +2,8 @@
 // is the set of walkable boxes the scene registers with NavMesh.AddArea; a path is complete when
 // the straight line to its end stays on them. An agent walks straight to its destination, and
 // one that reaches an enabled link's start, with its destination past the link's far end, enters
-// the link: it crosses at once with autoTraverseOffMeshLink, else it waits on the link until
-// CompleteOffMeshLink.
+// the link: with autoTraverseOffMeshLink it crosses at once on its next move, else it waits on the
+// link until CompleteOffMeshLink.
 using System.Collections.Generic;
 using System.Linq;
 using Unity.AI.Navigation;
@@ -131,6 +131,11 @@ namespace UnityEngine.AI
 
         internal override void EngineTick()
         {
+            // An agent that entered a link last frame crosses it now, unless something took over.
+            if (isOnOffMeshLink && autoTraverseOffMeshLink)
+            {
+                CompleteOffMeshLink();
+            }
             if (isOnOffMeshLink || !hasPath)
             {
                 return;
@@ -172,10 +177,6 @@ namespace UnityEngine.AI
             }
             currentOffMeshLinkData = new OffMeshLinkData { startPos = from, endPos = to, valid = true };
             isOnOffMeshLink = true;
-            if (autoTraverseOffMeshLink)
-            {
-                CompleteOffMeshLink();
-            }
             return true;
         }
     }
