@@ -15,7 +15,6 @@ Console.WriteLine("Patched: " + string.Join(", ", Harmony.GetAllPatchedMethods()
 new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
 
 var genesis = ScriptableObject.CreateInstance<SelectableLevel>();
-genesis.PlanetName = "Genesis";
 genesis.sceneName = "JPOGGenesisScene";
 genesis.randomWeathers = new[] { LevelWeatherType.Rainy, LevelWeatherType.Stormy, LevelWeatherType.Flooded, LevelWeatherType.Foggy }
     .Select(weather => new RandomWeatherWithVariables { weatherType = weather }).ToArray();

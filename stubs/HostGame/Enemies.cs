@@ -48,7 +48,6 @@ public abstract class EnemyAI : NetworkBehaviour
     public bool isOutside;
     public float AIIntervalTime = 0.2f;
     public float stunNormalizedTimer;
-    public PlayerControllerB stunnedByPlayer;
     public int currentBehaviourStateIndex;
     public bool moveTowardsDestination;
     public Vector3 destination;
@@ -130,7 +129,6 @@ public abstract class EnemyAI : NetworkBehaviour
             return;
         }
         stunNormalizedTimer = setToStunned ? setToStunTime : 0f;
-        stunnedByPlayer = setStunnedByPlayer;
     }
 
     public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null,

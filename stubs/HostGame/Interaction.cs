@@ -159,7 +159,6 @@ public class WalkieTalkie : GrabbableObject
 
 public class TerminalNode : ScriptableObject
 {
-    public string displayText = "";
     public VideoClip displayVideo;
     public int creatureFileID = -1;
     public string creatureName = "";

@@ -7,7 +7,6 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : Unity.Netcode.NetworkBehaviour
     {
         public ulong playerClientId;
-        public string playerUsername = "Player";
         public int health = 100;
         public bool isPlayerControlled;
         public bool isPlayerDead;

@@ -34,8 +34,6 @@ public enum ScreenShakeType
 public class RandomWeatherWithVariables
 {
     public LevelWeatherType weatherType;
-    public int weatherVariable;
-    public int weatherVariable2;
 }
 
 [Serializable]
@@ -53,7 +51,6 @@ public class SpawnableEnemyWithRarity
 
 public class SelectableLevel : ScriptableObject
 {
-    public string PlanetName = "";
     public string sceneName = "";
     public int levelID;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
@@ -232,7 +229,6 @@ public static class Round
             var player = body.AddComponent<PlayerControllerB>();
             player.playerClientId = (ulong)seat;
             player.isPlayerControlled = true;
-            player.playerUsername = $"Player #{seat}";
             var eyes = new GameObject("Camera");
             eyes.transform.SetParent(body.transform, false);
             eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);

@@ -22,9 +22,6 @@ public sealed class NetworkManager : MonoBehaviour
     public static NetworkManager Singleton { get; private set; }
 
     public bool IsServer { get; private set; }
-    public bool IsHost => IsServer;
-    public bool IsClient => IsServer;
-    public bool IsListening => IsServer;
     public ulong LocalClientId => 0;
 
     /// <summary>The host's clock is the frame clock.</summary>
@@ -67,7 +64,6 @@ public sealed class NetworkObject : MonoBehaviour
 {
     public bool IsSpawned { get; private set; }
     public ulong NetworkObjectId { get; private set; }
-    public ulong OwnerClientId => 0;
 
     /// <summary>Its NetworkBehaviours: those on this object and below it, up to another NetworkObject.</summary>
     private IEnumerable<NetworkBehaviour> Behaviours() =>
@@ -113,8 +109,6 @@ public abstract class NetworkBehaviour : MonoBehaviour
     public NetworkManager NetworkManager => NetworkManager.Singleton;
     public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>(true);
     public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-    public bool IsHost => IsServer;
-    public bool IsClient => IsServer;
 
     /// <summary>The host owns every object.</summary>
     public bool IsOwner => IsServer;

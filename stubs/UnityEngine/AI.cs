@@ -33,7 +33,6 @@ namespace UnityEngine.AI
     {
         public Vector3 startPos { get; internal set; }
         public Vector3 endPos { get; internal set; }
-        public bool valid { get; internal set; }
     }
 
     public static class NavMesh
@@ -88,7 +87,7 @@ namespace UnityEngine.AI
         public int areaMask { get; set; } = -1;
         public bool autoTraverseOffMeshLink { get; set; } = true;
         public Vector3 destination { get; private set; }
-        public bool hasPath { get; private set; }
+        private bool hasPath;
         public bool isOnOffMeshLink { get; private set; }
         public OffMeshLinkData currentOffMeshLinkData { get; private set; }
 
@@ -175,7 +174,7 @@ namespace UnityEngine.AI
             {
                 return false;
             }
-            currentOffMeshLinkData = new OffMeshLinkData { startPos = from, endPos = to, valid = true };
+            currentOffMeshLinkData = new OffMeshLinkData { startPos = from, endPos = to };
             isOnOffMeshLink = true;
             return true;
         }

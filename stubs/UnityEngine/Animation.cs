@@ -90,8 +90,6 @@ public sealed class Animator : Behaviour
 
     public void SetFloat(int id, float value) => floats[id] = value;
 
-    public float GetFloat(string name) => floats.TryGetValue(StringToHash(name), out var value) ? value : 0f;
-
     public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
     {
         state = stateName;

@@ -7,8 +7,9 @@ namespace UnityEngine;
 
 public sealed class AudioClip : Object
 {
-    public int samples { get; private set; }
-    public int frequency { get; private set; }
+    private int samples;
+    private int frequency;
+
     public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>

@@ -132,16 +132,6 @@ public struct Vector3 : IEquatable<Vector3>
         return sqr < Mathf.Epsilon ? vector : vector - planeNormal * (Dot(vector, planeNormal) / sqr);
     }
 
-    public static float Angle(Vector3 from, Vector3 to)
-    {
-        var denominator = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (denominator < 1e-15f)
-        {
-            return 0f;
-        }
-        return MathF.Acos(Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f)) * Mathf.Rad2Deg;
-    }
-
     public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
 
     public override bool Equals(object other) => other is Vector3 v && Equals(v);
@@ -200,8 +190,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -307,7 +295,6 @@ public static class Mathf
     public static float Cos(float f) => MathF.Cos(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Exp(float power) => MathF.Exp(power);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
 

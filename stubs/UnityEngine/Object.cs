@@ -229,8 +229,6 @@ public class Behaviour : Component
             }
         }
     }
-
-    public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour
@@ -244,8 +242,6 @@ public class MonoBehaviour : Behaviour
             routine.done = true;
         }
     }
-
-    public void StopAllCoroutines() => Frame.StopCoroutines(this);
 }
 
 public sealed class Coroutine
@@ -282,8 +278,6 @@ public static class Debug
     public static void Log(object message) => Console.WriteLine(message);
 
     public static void Log(object message, Object context) => Console.WriteLine($"{message} ({context?.name})");
-
-    public static void LogWarning(object message) => Console.WriteLine($"Warning: {message}");
 }
 
 [AttributeUsage(AttributeTargets.Method)]

@@ -70,9 +70,6 @@ public sealed class CapsuleCollider : Collider
 public struct RaycastHit
 {
     public Collider collider { get; internal set; }
-    public Vector3 point { get; internal set; }
-    public float distance { get; internal set; }
-    public Transform transform => collider?.transform;
 }
 
 public static class Physics
@@ -97,7 +94,7 @@ public static class Physics
             }
             if (Enter(collider.bounds, origin, direction, out var distance) && distance <= maxDistance)
             {
-                results[count++] = new RaycastHit { collider = collider, distance = distance, point = origin + direction * distance };
+                results[count++] = new RaycastHit { collider = collider };
             }
         }
         return count;

@@ -69,19 +69,14 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
             name = shader?.name ?? "";
         }
-
-        public Shader shader { get; }
 
         public bool HasProperty(int nameID) => colors.ContainsKey(nameID);
 
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var color) ? color : default;
 
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
 
@@ -97,8 +92,6 @@ namespace UnityEngine
         }
 
         internal MaterialPropertyBlock(MaterialPropertyBlock source) => CopyFrom(source);
-
-        public bool isEmpty => colors.Count == 0;
 
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
 

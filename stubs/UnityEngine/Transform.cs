@@ -21,10 +21,6 @@ public sealed class Transform : Component, IEnumerable
         set => SetParent(value, true);
     }
 
-    public int childCount => children.Count;
-
-    public Transform GetChild(int index) => children[index];
-
     public void SetParent(Transform newParent, bool worldPositionStays = true)
     {
         var worldPosition = position;
@@ -91,8 +87,6 @@ public sealed class Transform : Component, IEnumerable
         var inParent = parentTransform is null ? point : parentTransform.InverseTransformPoint(point);
         return Unscale(Quaternion.Inverse(localRotation) * (inParent - localPosition));
     }
-
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
