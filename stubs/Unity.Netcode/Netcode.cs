@@ -84,6 +84,9 @@ public sealed class NetworkObject : MonoBehaviour
         }
     }
 
+    // A spawned object that is destroyed is despawned first.
+    private void OnDestroy() => Despawn(false);
+
     public void Despawn(bool destroy = true)
     {
         if (!IsSpawned)

@@ -151,19 +151,7 @@ public static class Frame
         {
             return;
         }
-        var subtree = Subtree(gameObject.transform).ToList();
-        // Netcode despawns a spawned object before it goes.
-        foreach (var t in subtree)
-        {
-            foreach (var networkObject in t.gameObject.components.OfType<Unity.Netcode.NetworkObject>().ToArray())
-            {
-                if (networkObject.IsSpawned)
-                {
-                    networkObject.Despawn(false);
-                }
-            }
-        }
-        foreach (var t in subtree)
+        foreach (var t in Subtree(gameObject.transform).ToList())
         {
             foreach (var component in t.gameObject.components.ToArray())
             {
@@ -329,10 +317,7 @@ public static class Frame
             {
                 continue;
             }
-            var waiting = coroutine.waitingFor is { done: false }
-                || Time.timeAsDouble < coroutine.resumeAt
-                || Time.frameCount < coroutine.resumeFrame;
-            if (!waiting)
+            if (Time.timeAsDouble >= coroutine.resumeAt && Time.frameCount >= coroutine.resumeFrame)
             {
                 Advance(coroutine);
             }
@@ -342,7 +327,6 @@ public static class Frame
 
     private static void Advance(Coroutine coroutine)
     {
-        coroutine.waitingFor = null;
         coroutine.resumeAt = 0;
         coroutine.resumeFrame = 0;
         while (!coroutine.done && coroutine.stack.Count > 0)
@@ -360,9 +344,6 @@ public static class Frame
                     continue;
                 case WaitForSeconds wait:
                     coroutine.resumeAt = Time.timeAsDouble + wait.seconds;
-                    return;
-                case Coroutine other:
-                    coroutine.waitingFor = other;
                     return;
                 default:
                     // null or anything else waits for the next frame.

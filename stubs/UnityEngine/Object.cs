@@ -43,21 +43,13 @@ public class Object
 
     public static void Destroy(Object obj)
     {
-        switch (obj)
+        if (obj is GameObject gameObject)
         {
-            case null:
-                return;
-            case GameObject gameObject:
-                Frame.DestroyObject(gameObject);
-                break;
-            case Transform:
-                throw new InvalidOperationException("Destroying the transform component is not allowed.");
-            case Component component:
-                Frame.DestroyComponent(component);
-                break;
-            default:
-                obj.destroyed = true;
-                break;
+            Frame.DestroyObject(gameObject);
+        }
+        else if (obj is Component component and not Transform)
+        {
+            Frame.DestroyComponent(component);
         }
     }
 
@@ -117,8 +109,6 @@ public sealed class GameObject : Object
     public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
 
     public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
-
-    public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
 
     public void SetActive(bool value)
     {
@@ -250,7 +240,6 @@ public sealed class Coroutine
     internal MonoBehaviour owner;
     internal double resumeAt;
     internal int resumeFrame;
-    internal Coroutine waitingFor;
     internal bool done;
 }
 
