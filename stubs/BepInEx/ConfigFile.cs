@@ -149,14 +149,29 @@ public sealed class ConfigFile
 
     private static bool TryParse<T>(string text, out T value)
     {
-        object parsed = null;
         var type = typeof(T);
-        var ok = type == typeof(string) ? (parsed = text) != null
-            : type == typeof(bool) ? bool.TryParse(text, out var b) && (parsed = b) != null
-            : type == typeof(int) ? int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) && (parsed = i) != null
-            : type == typeof(float) ? float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) && (parsed = f) != null
-            : type.IsEnum && Enum.TryParse(type, text, true, out parsed) && Enum.IsDefined(type, parsed);
-        value = ok ? (T)parsed : default;
-        return ok;
+        object parsed = null;
+        if (type == typeof(string))
+        {
+            parsed = text;
+        }
+        else if (type == typeof(bool) && bool.TryParse(text, out var b))
+        {
+            parsed = b;
+        }
+        else if (type == typeof(int) && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i))
+        {
+            parsed = i;
+        }
+        else if (type == typeof(float) && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var f))
+        {
+            parsed = f;
+        }
+        else if (type.IsEnum && Enum.TryParse(type, text, true, out var e) && Enum.IsDefined(type, e))
+        {
+            parsed = e;
+        }
+        value = parsed is T typed ? typed : default;
+        return parsed is T;
     }
 }

@@ -33,7 +33,6 @@ public class EnemyType : ScriptableObject
 /// <summary>The collider the game tests enemy contact with.</summary>
 public class EnemyAICollisionDetect : MonoBehaviour
 {
-    public EnemyAI mainScript;
 }
 
 public abstract class EnemyAI : NetworkBehaviour

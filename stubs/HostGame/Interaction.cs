@@ -167,10 +167,9 @@ public class TerminalNode : ScriptableObject
 public class Terminal : NetworkBehaviour
 {
     public TerminalNode currentNode;
-
-    /// <summary>Shows a page: its text, and its video when it has one.</summary>
     public VideoClip playingVideo;
 
+    /// <summary>Shows a page, and plays its video when it has one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadNewNode(TerminalNode node)
     {

@@ -39,7 +39,7 @@ namespace GameNetcodeStuff
             }
         }
 
-        public void KillPlayer(Vector3 bodyVelocity, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown)
+        private void KillPlayer(Vector3 bodyVelocity, CauseOfDeath causeOfDeath)
         {
             health = 0;
             isPlayerDead = true;

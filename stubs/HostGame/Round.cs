@@ -72,7 +72,6 @@ public class StartOfRound : NetworkBehaviour
     public Dictionary<ulong, int> ClientPlayerList = new();
 
     public SelectableLevel[] levels = new SelectableLevel[0];
-    public SelectableLevel currentLevel;
     public int randomMapSeed;
     public AudioListener audioListener;
     public bool hangarDoorsClosed = true;
@@ -217,7 +216,6 @@ public static class Round
         var local = systems.AddComponent<GameNetworkManager>();
         systems.AddComponent<HUDManager>();
         start.levels = new[] { level }.Concat(otherLevels).ToArray();
-        start.currentLevel = level;
         start.randomMapSeed = mapSeed;
         round.currentLevel = level;
         start.allPlayerScripts = new PlayerControllerB[players];
