@@ -96,7 +96,9 @@ public class LivestockTests : SceneTest
         var near = Animal(new Vector3(5f, 0f, 5f));
         var far = Animal(new Vector3(-20f, 0f, 0f));
         first.fleeSpeed = 12f;
-        Frame.Step();
+        Run(0.5f);
+        // Animals don't scare each other.
+        Assert.Equal(0, first.currentBehaviourStateIndex);
         Player.transform.position = new Vector3(0f, 0f, -4f);
         Run(0.25f);
         Assert.Equal(1, first.currentBehaviourStateIndex);
@@ -105,6 +107,10 @@ public class LivestockTests : SceneTest
         Assert.Equal(10.0395f, first.agent.speed, 2);
         // Straight away (+z) and 30 or 60 degrees off is off the navmesh; 90 degrees along the strip is clear.
         Near(new Vector3(28f, 0f, 0f), first.destination, 0.5f);
+
+        Wake(Enemy<TestEnemy>("Dog", new Vector3(-20f, 0f, 13f)));
+        Run(0.5f);
+        Assert.Equal(1, far.currentBehaviourStateIndex);
     }
 
     [Fact]
