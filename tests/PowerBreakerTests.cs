@@ -5,11 +5,8 @@ using Xunit;
 
 namespace JPOGGenesis.Tests;
 
-public class PowerBreakerTests : SceneTest
+public class PowerBreakerTests : LensTest
 {
-    private readonly Material black = Material("black"), red = Material("red"), white = Material("white"),
-        amber = Material("amber"), amberOff = Material("amberOff"), green = Material("green"), greenOff = Material("greenOff");
-
     /// <summary>A breaker box whose switches are the vanilla switches, each used through its own trigger.</summary>
     private PowerBreakerBox Box(PowerGrid grid, int switches)
     {

@@ -5,11 +5,8 @@ using Xunit;
 
 namespace JPOGGenesis.Tests;
 
-public class PowerCabinetTests : SceneTest
+public class PowerCabinetTests : LensTest
 {
-    private readonly Material black = Material("black"), red = Material("red"), white = Material("white"),
-        amber = Material("amber"), amberOff = Material("amberOff"), green = Material("green"), greenOff = Material("greenOff");
-
     /// <summary>A cabinet with a section per zone, each a sub-circuit of the park that follows its button.</summary>
     private PowerCabinet Cabinet(PowerGrid park, params string[] zones)
     {

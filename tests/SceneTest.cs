@@ -129,6 +129,13 @@ public abstract class SceneTest : IDisposable
         Assert.True((expected - actual).magnitude < tolerance, $"Expected {expected}, got {actual}");
 }
 
+/// <summary>The lens and pilot lamp materials of the breaker cabinet and panel.</summary>
+public abstract class LensTest : SceneTest
+{
+    protected readonly Material black = Material("black"), red = Material("red"), white = Material("white"),
+        amber = Material("amber"), amberOff = Material("amberOff"), green = Material("green"), greenOff = Material("greenOff");
+}
+
 /// <summary>An enemy that counts what the game's EnemyAI leaves to each enemy: the hits it takes and the noises it hears.</summary>
 public class TestEnemy : EnemyAI
 {

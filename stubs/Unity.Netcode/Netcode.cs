@@ -22,7 +22,6 @@ public sealed class NetworkManager : MonoBehaviour
     public static NetworkManager Singleton { get; private set; }
 
     public bool IsServer { get; private set; }
-    public ulong LocalClientId => 0;
 
     /// <summary>The host's clock is the frame clock.</summary>
     public NetworkTime ServerTime => new() { Time = UnityEngine.Time.timeAsDouble };
@@ -44,7 +43,8 @@ public sealed class NetworkManager : MonoBehaviour
     {
         IsServer = true;
         connectedClients.Clear();
-        connectedClients.Add(LocalClientId);
+        // The host is its own client 0.
+        connectedClients.Add(0);
         return true;
     }
 

@@ -25,8 +25,7 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; internal set; }
-        public float distance { get; internal set; }
-        public bool hit { get; internal set; }
+        internal bool hit;
     }
 
     public struct OffMeshLinkData
@@ -56,7 +55,7 @@ namespace UnityEngine.AI
                 if (distance <= maxDistance && distance < best)
                 {
                     best = distance;
-                    hit = new NavMeshHit { position = point, distance = distance, hit = true };
+                    hit = new NavMeshHit { position = point, hit = true };
                 }
             }
             return hit.hit;

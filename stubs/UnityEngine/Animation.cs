@@ -11,16 +11,13 @@ namespace UnityEngine;
 public enum AnimatorControllerParameterType
 {
     Float = 1,
-    Int = 3,
     Bool = 4,
-    Trigger = 9,
 }
 
 public sealed class AnimatorControllerParameter
 {
     public string name { get; internal set; }
     public int nameHash => Animator.StringToHash(name);
-    public AnimatorControllerParameterType type { get; internal set; }
 }
 
 public sealed class RuntimeAnimatorController : Object
@@ -32,7 +29,7 @@ public sealed class RuntimeAnimatorController : Object
     public string defaultState { get; set; } = "";
 
     public void AddParameter(string name, AnimatorControllerParameterType type) =>
-        parameters.Add(new AnimatorControllerParameter { name = name, type = type });
+        parameters.Add(new AnimatorControllerParameter { name = name });
 
     /// <summary>While the bool has this value, the Animator moves to the state over duration seconds.</summary>
     public void AddTransition(string boolParameter, bool value, string state, float duration) =>

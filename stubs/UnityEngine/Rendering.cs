@@ -11,8 +11,6 @@ namespace UnityEngine
         private Material[] materials = new Material[0];
         private MaterialPropertyBlock block;
 
-        public bool enabled { get; set; } = true;
-
         public Material sharedMaterial
         {
             get => materials.Length > 0 ? materials[0] : null;
