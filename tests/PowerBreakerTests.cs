@@ -141,9 +141,17 @@ public class PowerBreakerTests : LensTest
     [Fact]
     public void TheCrank_CountsToThreeForALivePlayerNearby_OnePerCrank()
     {
-        var box = Box(Grid(), 3);
-        var panel = Panel(box);
+        var park = Grid();
+        var panel = Panel(Box(Grid("Hatchery", "Park"), 3));
         Frame.Step();
+        // A sub-circuit can't be switched while its park has no power, so nor can its primer be cranked.
+        Player.transform.position = new Vector3(0f, 0f, 4f);
+        Use(panel.crankTrigger);
+        Run(1.4f);
+        Assert.Equal(black, panel.primerLamps[0].sharedMaterial);
+        Assert.Equal("Cannot crank", panel.crankTrigger.disabledHoverTip);
+        park.RequestSetPowered(true);
+
         Player.transform.position = new Vector3(0f, 0f, 6f);
         Use(panel.crankTrigger);
         Run(1.4f);
