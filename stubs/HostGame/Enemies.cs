@@ -21,7 +21,6 @@ public class EnemyType : ScriptableObject
     public bool canBeStunned = true;
     public bool canDie = true;
     public bool isDaytimeEnemy;
-    public bool isOutsideEnemy = true;
     public int numberSpawned;
     public bool hasSpawnedAtLeastOne;
     public int MaxCount = 1;
