@@ -299,7 +299,10 @@ public sealed class HideInInspector : Attribute
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent(Type requiredComponent) : Attribute
+public sealed class RequireComponent : Attribute
 {
-    public readonly Type m_Type0 = requiredComponent;
+    // Only marks the classes in src; nothing reads the type, so the stand-in keeps none.
+    public RequireComponent(Type requiredComponent)
+    {
+    }
 }
