@@ -112,11 +112,16 @@ public class PoweredSceneryTests : SceneTest
         glowing.SetColor(Shader.PropertyToID("_EmissiveColor"), Color.white);
         var glass = Renderer("Glass", panel, Material("metal"), glowing);
         var plain = Renderer("Frame", panel, Material("metal"));
+        // A black emissive colour still glows through an emissive colour map.
+        var mapped = Material("mapped");
+        mapped.SetColor(Shader.PropertyToID("_EmissiveColor"), Color.black);
+        mapped.EnableKeyword("_EMISSIVE_COLOR_MAP");
+        var sign = Renderer("Sign", panel, mapped);
         panel.gameObject.SetActive(true);
         Run(0.1f);
         Assert.Equal(new[] { green }, panel.openLights);
         Assert.Equal(new[] { red }, panel.closedLights);
-        Assert.Equal(new Renderer[] { glass }, panel.glows);
+        Assert.Equal(new Renderer[] { glass, sign }, panel.glows);
         Assert.False(red.enabled);
         Assert.True(glass.HasPropertyBlock());
         Assert.False(plain.HasPropertyBlock());
