@@ -50,8 +50,8 @@ public class ElectricFence : MonoBehaviour
             foreach (var box in GetComponentsInChildren<BoxCollider>(true))
             {
                 // Boxes under a FenceClimb belong to the climb, not the wires, so they never carry
-                // current. Inactive children are included.
-                if (!box.isTrigger && box.GetComponentInParent<FenceClimb>() == null)
+                // current. Inactive children and climbs are included.
+                if (!box.isTrigger && box.GetComponentInParent<FenceClimb>(true) == null)
                     found.Add(box);
             }
             zones = found.ToArray();

@@ -74,11 +74,11 @@ public class PoweredLights : MonoBehaviour
             return;
 
         // waiting is set again only while some light is still pending, so Update idles once every
-        // light has switched.
+        // light has switched. A blank slot 0 still drives the glows at its own delay.
         waiting = false;
         for (var i = 0; i < lights.Length; i++)
         {
-            if (lights[i] == null || lights[i].enabled == powered)
+            if (lights[i] == null ? i != 0 : lights[i].enabled == powered)
                 continue;
             if (Time.time >= onAt[i])
                 SetLight(i, powered);

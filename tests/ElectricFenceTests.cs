@@ -16,6 +16,10 @@ public class ElectricFenceTests : SceneTest
         wires.size = new Vector3(6f, 3f, 0.1f);
         Part<BoxCollider>("Sensor", fence).isTrigger = true;
         Part<BoxCollider>("Step", Part<FenceClimb>("Climb", fence));
+        // A climb spot switched off in the scene: its step is no wire either.
+        var switchedOff = Part<FenceClimb>("Switched-off climb", fence);
+        Part<BoxCollider>("Step", switchedOff);
+        switchedOff.gameObject.SetActive(false);
         fence.audioSource = Part<AudioSource>("Zap source", fence);
         fence.zapClips = new[] { Clip("zap") };
         fence.liveClip = Clip("live");

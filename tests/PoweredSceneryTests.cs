@@ -80,9 +80,16 @@ public class PoweredSceneryTests : SceneTest
         var lights = Enumerable.Range(0, 8).Select(i => Part<Light>($"Light {i}", lamps)).ToArray();
         lamps.glows = new Renderer[] { Renderer("Glass", lamps) };
         Wake(lamps);
+        // Lights set by hand with slot 0 left blank: that slot still drives the glows.
+        var lamp = Build("Lamp").AddComponent<PoweredLights>();
+        lamp.grid = grid;
+        lamp.lights = new[] { null, Part<Light>("Bulb", lamp) };
+        lamp.glows = new Renderer[] { Renderer("Glass", lamp) };
+        Wake(lamp);
         Frame.Step();
         Assert.All(lights, light => Assert.False(light.enabled));
         Assert.True(lamps.glows[0].HasPropertyBlock());
+        Assert.True(lamp.glows[0].HasPropertyBlock());
 
         grid.RequestSetPowered(true);
         Run(0.3f);
@@ -91,6 +98,7 @@ public class PoweredSceneryTests : SceneTest
         Run(0.35f);
         Assert.All(lights, light => Assert.True(light.enabled));
         Assert.False(lamps.glows[0].HasPropertyBlock());
+        Assert.False(lamp.glows[0].HasPropertyBlock());
 
         grid.RequestSetPowered(false);
         Assert.All(lights, light => Assert.False(light.enabled));
