@@ -205,7 +205,8 @@ public class TargetTracker : MonoBehaviour {
             if (hasTarget) {
                 var point = AimPoint();
                 float desiredYaw = ClampTurn(Mathf.DeltaAngle(restYaw, HorizontalAngle(point - head.position)));
-                yaw = Mathf.MoveTowardsAngle(yaw, desiredYaw, trackSpeed * Time.deltaTime);
+                // Within a turn limit the head may not pass through the back, so it turns the plain way.
+                yaw = maxTurn >= 180 ? Mathf.MoveTowardsAngle(yaw, desiredYaw, trackSpeed * Time.deltaTime) : Mathf.MoveTowards(yaw, desiredYaw, trackSpeed * Time.deltaTime);
 
                 if (pitchPart != null) {
                     // Relative to this tracker, so the root's own tilt doesn't count against the

@@ -70,6 +70,9 @@ public class TargetTrackerTests : SceneTest
         Run(2f);
         Assert.Same(Player, tracker.TargetPlayer);
         Assert.Equal(90f, Yaw(tracker.head), 1);
+        Player.transform.position = At(-93f, 10f);
+        Run(0.75f);
+        Assert.InRange(Yaw(tracker.head), -90f, 90f);
 
         var wall = Part<BoxCollider>("Wall", Build("Bunker").transform, new Vector3(0f, 2f, 6f));
         wall.size = new Vector3(40f, 6f, 0.5f);
