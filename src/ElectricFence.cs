@@ -133,6 +133,8 @@ public class ElectricFence : MonoBehaviour
             if (enemy == null || enemy.isEnemyDead) continue;
             if (!reach.Contains(enemy.transform.position)) continue;
             if (!TouchingEnemy(enemy, out var contact)) continue;
+            // An enemy the grid does not shock gets no sparks or zap sound either.
+            if (enemy.enemyType == null || !listening.FenceAffects(enemy.enemyType)) continue;
 
             // For example, instance id 7 gives key -8.
             var enemyId = -1 - enemy.GetInstanceID();

@@ -92,7 +92,7 @@ public class ElectricFenceTests : SceneTest
         Assert.Equal(0f, rex.stunNormalizedTimer);
         Assert.Equal(0, giant.hits);
         Assert.Equal(0f, giant.stunNormalizedTimer);
-        Assert.Equal(75, fence.sparks.particleCount);
+        Assert.Equal(50, fence.sparks.particleCount);
 
         Run(1.8f);
         Assert.Equal(1, dog.hits);
