@@ -7,9 +7,9 @@ using UnityEngine;
 
 namespace JPOGGenesis;
 
-[BepInPlugin("JPOGGenesis", "JPOGGenesis", "1.0.0")]
+[BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
 [BepInDependency("com.github.teamxiaolan.dawnlib", BepInDependency.DependencyFlags.HardDependency)]
-[BepInDependency("mrov.WeatherRegistry", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(GenesisWeather.WeatherRegistryGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BaseUnityPlugin
 {
     internal static new BepInEx.Logging.ManualLogSource Logger;
@@ -17,21 +17,21 @@ public class Plugin : BaseUnityPlugin
     private void Awake()
     {
         // Assigned before anything else so the later steps can log.
-        Logger = (BepInEx.Logging.ManualLogSource)base.Logger;
+        Logger = base.Logger;
 
         // The config is bound before netcode setup and patching, so no patched code reads an
         // unbound entry.
         GenesisConfig.Bind(base.Config);
         InitializeNetcode();
 
-        var harmony = new Harmony("JPOGGenesis");
+        var harmony = new Harmony(PluginInfo.PLUGIN_GUID);
         GenesisWeather.Patch(harmony);
         harmony.PatchAll(typeof(GenesisEnemies));
         harmony.PatchAll(typeof(FeioparTreeLogs));
         harmony.PatchAll(typeof(FeioparTreePerches));
         harmony.PatchAll(typeof(BestiaryVideos));
 
-        Logger.LogInfo($"Plugin JPOGGenesis 1.0.0 is loaded!");
+        Logger.LogInfo($"Plugin {PluginInfo.PLUGIN_NAME} {PluginInfo.PLUGIN_VERSION} is loaded!");
     }
 
     // Runs every parameterless static method in this assembly that is marked with

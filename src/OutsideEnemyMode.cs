@@ -11,10 +11,3 @@ public enum OutsideEnemyMode
 
     Both = 2,
 }
-
-public static class PluginInfo
-{
-    public const string PLUGIN_GUID = "JPOGGenesis";
-    public const string PLUGIN_NAME = "JPOGGenesis";
-    public const string PLUGIN_VERSION = "1.0.0";
-}
