@@ -43,7 +43,7 @@ internal static class FeioparTreeLogs
     private static void TreeLog(object message, Object context)
     {
         // On any other level, the message still goes to Debug.Log.
-        if (RoundManager.Instance?.currentLevel?.sceneName == "JPOGGenesisScene") return;
+        if (RoundManager.Instance?.currentLevel?.sceneName == GenesisWeather.SceneName) return;
         Debug.Log(message, context);
     }
 }

@@ -60,7 +60,7 @@ internal static class FeioparTreePerches
         perch = default;
         var tree = puma.TargetTree;
         // Only trees in the Genesis scene get a perch.
-        if (tree == null || tree.scene.name != "JPOGGenesisScene") return false;
+        if (tree == null || tree.scene.name != GenesisWeather.SceneName) return false;
 
         // The palms are told apart by their mesh's name.
         var mesh = tree.GetComponentInChildren<MeshFilter>()?.sharedMesh?.name;

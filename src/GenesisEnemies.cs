@@ -48,7 +48,7 @@ internal static class GenesisEnemies
         // Only the host edits rarities or counts.
         if (!__instance.IsServer) return;
         var level = __instance.currentLevel;
-        if (level == null || level.sceneName != "JPOGGenesisScene") return;
+        if (level == null || level.sceneName != GenesisWeather.SceneName) return;
 
         try
         {
@@ -65,7 +65,7 @@ internal static class GenesisEnemies
     {
         if (!__instance.IsServer) return;
         var level = __instance.currentLevel;
-        if (level == null || level.sceneName != "JPOGGenesisScene") return;
+        if (level == null || level.sceneName != GenesisWeather.SceneName) return;
 
         // Bring the outside enemies' spawn counts back to what is actually alive, and clear their spawned flag.
         try
