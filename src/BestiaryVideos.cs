@@ -25,7 +25,7 @@ internal static class BestiaryVideos
 
         Collect();
         // The name fallback only applies to creature nodes, where creatureFileID is 0 or more.
-        if ((byNode.TryGetValue(node, out var video))
+        if (byNode.TryGetValue(node, out var video)
             || (node.creatureFileID >= 0 && node.creatureName != null && byName.TryGetValue(node.creatureName, out video)))
         {
             node.displayVideo = video;

@@ -70,14 +70,14 @@ internal static class FeioparTreePerches
 
         // The side of the trunk the cling rotation faces, and the trunk's radius in world units along it.
         var facing = Quaternion.Euler(0f, clingRotation, 0f) * Vector3.back;
-        var myTrunkCenter = tree.transform.TransformPoint(mesh == "CoconutPalm" ? CoconutUpperTrunkCenter : Vector3.zero);
+        var trunkCenter = tree.transform.TransformPoint(mesh == "CoconutPalm" ? CoconutUpperTrunkCenter : Vector3.zero);
         // This converts the local radius to world units along facing. On a tree scaled 2
         // uniformly, the inverse gives 0.5, so the radius becomes 0.48.
         var radius = UpperTrunkRadius / tree.transform.InverseTransformVector(facing).magnitude;
         var scale = puma.transform.lossyScale;
         // The reach grows with the puma's z scale. At scale 1 the pivot sits 1.35 past the trunk's
         // surface.
-        var pawTarget = myTrunkCenter + facing * (radius + PawReach * scale.z);
+        var pawTarget = trunkCenter + facing * (radius + PawReach * scale.z);
 
         // With a trigger top at 12, a base at 0 and scale 1, crownFloor is 6.25, so a height of 9
         // is lowered to 6.25.
