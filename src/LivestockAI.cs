@@ -66,7 +66,7 @@ public class LivestockAI : EnemyAI
     private float panicUntil;
     private float nextFleeRepath;
 
-    private readonly System.Collections.Generic.HashSet<int> animatorParams = new System.Collections.Generic.HashSet<int>();
+    private readonly HashSet<int> animatorParams = new HashSet<int>();
     private static readonly int SpeedParam = Animator.StringToHash("Speed");
     private static readonly int FleeingParam = Animator.StringToHash("Fleeing");
     private static readonly int GrazingParam = Animator.StringToHash("Grazing");
@@ -81,7 +81,7 @@ public class LivestockAI : EnemyAI
         home = transform.position;
         lastPosition = transform.position;
         // Keep the flee speed just under the player's top sprint speed.
-        fleeSpeed = Mathf.Min(fleeSpeed, 10.039499f);
+        fleeSpeed = Mathf.Min(fleeSpeed, PlayerSprintSpeed * 0.97f);
         // Walking is never faster than fleeing.
         walkSpeed = Mathf.Min(walkSpeed, fleeSpeed);
         if (agent != null) agent.speed = walkSpeed;
@@ -236,7 +236,7 @@ public class LivestockAI : EnemyAI
 
         foreach (var enemy in RoundManager.Instance.SpawnedEnemies)
         {
-            if (enemy == null || enemy == (EnemyAI)this) continue;
+            if (enemy == null || enemy == this) continue;
             if (enemy.isEnemyDead || enemy is LivestockAI) continue;
             if (!enemy.isOutside) continue;
 
@@ -293,17 +293,17 @@ public class LivestockAI : EnemyAI
         // Try straight away first, then fan out, so a cliff or the edge of the
         // map doesn't leave the animal standing still having panicked.
         float[] fan = { 0f, 30f, -30f, 60f, -60f, 90f, -90f, 125f, -125f };
-        var path = new UnityEngine.AI.NavMeshPath();
+        var path = new NavMeshPath();
 
         foreach (float angle in fan)
         {
             // At angle 0 with fleeDistance 28, the target is 28 m straight away. It is then
             // snapped to the navmesh within 5 m.
             Vector3 target = transform.position + Quaternion.Euler(0f, angle, 0f) * away * fleeDistance;
-            if (!UnityEngine.AI.NavMesh.SamplePosition(target, out var hit, 5f, agent.areaMask)) continue;
+            if (!NavMesh.SamplePosition(target, out var hit, 5f, agent.areaMask)) continue;
             if (!agent.isOnNavMesh || !agent.CalculatePath(hit.position, path)) continue;
             // Partial paths are rejected, so the animal won't run toward a spot it can't reach.
-            if (path.status != UnityEngine.AI.NavMeshPathStatus.PathComplete) continue;
+            if (path.status != NavMeshPathStatus.PathComplete) continue;
 
             SetDestinationToPosition(hit.position, false);
             return;
@@ -324,7 +324,7 @@ public class LivestockAI : EnemyAI
         {
             Vector2 circle = UnityEngine.Random.insideUnitCircle * radius;
             Vector3 target = center + new Vector3(circle.x, 0f, circle.y);
-            if (UnityEngine.AI.NavMesh.SamplePosition(target, out var hit, 6f, agent.areaMask))
+            if (NavMesh.SamplePosition(target, out var hit, 6f, agent.areaMask))
                 return hit.position;
         }
         return Vector3.zero;
@@ -435,7 +435,7 @@ public class LivestockAI : EnemyAI
         wanderingOff = true;
 
         // Give up waiting to be unseen after a minute and a half.
-        float give = Time.time + 90f;
+        float giveUpAt = Time.time + 90f;
         while (!isEnemyDead)
         {
             Vector3 position;
@@ -443,7 +443,7 @@ public class LivestockAI : EnemyAI
             // "Seen" only means a living player outside within 30 m. Line of sight is not checked.
             bool seen = FindNearestPlayer(out position, out distance) && distance < 30f;
 
-            if (!seen || Time.time > give)
+            if (!seen || Time.time > giveUpAt)
             {
                 // Nobody near, or it's been too long: despawn.
                 KillEnemyOnOwnerClient(true);
