@@ -403,8 +403,7 @@ namespace JPOGGenesis
         {
             // Lever grids and locked grids drop the request. A stored switch takes effect through
             // Update.
-            var apply = followsParent && !Locked;
-            if (apply)
+            if (followsParent && !Locked)
             {
                 switchedOn.Value = on;
             }

@@ -246,8 +246,7 @@ public class WaterSound : MonoBehaviour
                 // Falling fast into the water makes no entry splash.
                 bool jumping = (player.isFallingFromJump || player.isFallingNoJump) && player.fallValue < -4f;
 
-                Component who = player;
-                Check(who, player.transform.position, player.gameplayCamera != null ? player.gameplayCamera.transform : null, false, jumping,
+                Check(player, player.transform.position, player.gameplayCamera != null ? player.gameplayCamera.transform : null, false, jumping,
                     player == mine ? ownWadingVolume : 1f, listener, reach);
             }
         }
