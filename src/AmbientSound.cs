@@ -137,9 +137,9 @@ public class AmbientSound : MonoBehaviour
 
     private bool Active()
     {
-        // Without TimeOfDay, the weather is -1, which is none of the rain weathers, so it counts
-        // as dry.
-        var weather = TimeOfDay.Instance != null ? TimeOfDay.Instance.currentLevelWeather : (LevelWeatherType)(-1);
+        // Without TimeOfDay, the weather is None, which is none of the rain weathers, so it
+        // counts as dry.
+        var weather = TimeOfDay.Instance != null ? TimeOfDay.Instance.currentLevelWeather : LevelWeatherType.None;
         var raining = weather == LevelWeatherType.Rainy
             || weather == LevelWeatherType.Stormy
             || weather == LevelWeatherType.Flooded;
