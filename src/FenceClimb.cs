@@ -159,22 +159,21 @@ public class FenceClimb : MonoBehaviour
         var lift = Vector3.up * agent.baseOffset;
 
         // Climbs from whichever side of the fence the enemy stands on.
-        var inZone = transform.InverseTransformPoint(enemy.transform.position);
+        var local = transform.InverseTransformPoint(enemy.transform.position);
         // An enemy exactly on the fence plane climbs from the back.
-        var side = inZone.z < 0f ? -1f : 1f;
-        var x = Mathf.Clamp(inZone.x, -halfWidth, halfWidth);
+        var side = local.z < 0f ? -1f : 1f;
+        var x = Mathf.Clamp(local.x, -halfWidth, halfWidth);
 
         var near = side < 0f ? frontFace : backFace;
         var far = side < 0f ? backFace : frontFace;
 
         // Far enough from the faces for the whole enemy, fat ones included,
-        // to clear them.
+        // to clear them. For example, an agent radius of 0.5 keeps the body 0.6 m off each wire face.
         var standoff = agent.radius + PlatformThickness;
 
         // Where their feet stand at each face: next to the wires on the
         // fence's base or the ground.
         var nearStand = Height(side < 0f ? frontStand : backStand, x);
-        // For example, an agent radius of 0.5 keeps the body 0.6 m off each wire face.
         var farStand = Height(side < 0f ? backStand : frontStand, x);
 
         // Just above the top of the highest wire.

@@ -39,13 +39,13 @@ namespace JPOGGenesis {
         private bool AllOn => switches.All(s => s == null || s.boolValue);
 
         private void Awake() {
-            foreach (AnimatedObjectTrigger box in switches) {
-                if (box == null)
+            foreach (AnimatedObjectTrigger breakerSwitch in switches) {
+                if (breakerSwitch == null)
                     continue;
 
                 // The starting positions are set by OnPower from the grid's state instead.
-                box.setInitialState = false;
-                box.onTriggerBool.AddListener(OnSwitchFlipped);
+                breakerSwitch.setInitialState = false;
+                breakerSwitch.onTriggerBool.AddListener(OnSwitchFlipped);
             }
             triggers = [.. switches.Where(s => s != null).Select(s => s.GetComponent<InteractTrigger>()).Where(t => t != null)];
         }
@@ -61,9 +61,9 @@ namespace JPOGGenesis {
         }
 
         private void OnDestroy() {
-            foreach (AnimatedObjectTrigger box in switches) {
-                if (box != null)
-                    box.onTriggerBool.RemoveListener(OnSwitchFlipped);
+            foreach (AnimatedObjectTrigger breakerSwitch in switches) {
+                if (breakerSwitch != null)
+                    breakerSwitch.onTriggerBool.RemoveListener(OnSwitchFlipped);
             }
             if (listening != null)
                 listening.Unlisten(OnPower, OnLocked);
@@ -145,16 +145,16 @@ namespace JPOGGenesis {
         }
 
         private void SetAll(bool on) {
-            foreach (AnimatedObjectTrigger box in switches) {
-                if (box != null)
-                    Set(box, on);
+            foreach (AnimatedObjectTrigger breakerSwitch in switches) {
+                if (breakerSwitch != null)
+                    Set(breakerSwitch, on);
             }
         }
 
-        private static void Set(AnimatedObjectTrigger box, bool on) {
-            box.boolValue = on;
-            if (box.triggerAnimator != null)
-                box.triggerAnimator.SetBool(box.animationString, on);
+        private static void Set(AnimatedObjectTrigger breakerSwitch, bool on) {
+            breakerSwitch.boolValue = on;
+            if (breakerSwitch.triggerAnimator != null)
+                breakerSwitch.triggerAnimator.SetBool(breakerSwitch.animationString, on);
         }
     }
 }
